@@ -383,15 +383,15 @@ namespace DGPUFix
 
 
 
-                byte[] buffer = new byte[(int)expectedLength];
-
-                Marshal.Copy(ptrBuf, buffer, 0, (int)expectedLength);
-
                 var lasterror = Marshal.GetLastWin32Error();
 
                 if (lasterror == ERROR_INVALID_DATA) return null;
 
                 CheckError("SetupDiGetDeviceProperty", lasterror);
+
+                byte[] buffer = new byte[(int)expectedLength];
+
+                Marshal.Copy(ptrBuf, buffer, 0, (int)expectedLength);
 
                 return Encoding.Unicode.GetString(buffer);
             }
