@@ -414,13 +414,13 @@ namespace DGPUFix
         private static int ScanForHardwareChanges()
         {
             uint DeviceNodeHandle = 0;
-            uint ret = CM_Locate_DevNode(ref DeviceNodeHandle, null, 0);
-            if (ret != 0)
+            uint ret = CM_Locate_DevNode(ref DeviceNodeHandle, null, CM_LOCATE_DEVNODE_NORMAL);
+            if (ret != CR_SUCCESS)
             {
                 return -1;
             }
             uint ret2 = CM_Reenumerate_DevNode(DeviceNodeHandle, 0);
-            if (ret2 != 0)
+            if (ret2 != CR_SUCCESS)
             {
                 return -2;
             }
