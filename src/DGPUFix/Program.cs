@@ -295,8 +295,8 @@ namespace DGPUFix
             return returnValue;
         }
         #endregion
-        #region GetDevice
-        private static int GetDevice()
+        #region RemoveIntelNetworkDevice
+        private static int RemoveIntelNetworkDevice()
         {
             int returnValue;
             Guid NullGuid = Guid.Empty;
